@@ -57,6 +57,7 @@ namespace DorvaRa.API
             }
 
             string resText = apiReq.downloadHandler.text;
+            SaveCache(url, resText);
             // Parsing is wrapped so a malformed body reaches the caller as null instead of ending
             // the coroutine with an exception.
             try

@@ -20,7 +20,7 @@ namespace DorvaRa.API.Internal
 		public static readonly string SCENE_INFO_FILE_NAME = "sceneinfo.json";
 		public static readonly string CAPTURE_INFO_FILE_NAME = "captureinfo.json";
 
-		public static readonly string WEB_BASE_URL = "https://service-host.example";
+		public static readonly string WEB_BASE_URL = System.Environment.GetEnvironmentVariable("DORVARA_WEB_BASE_URL") ?? "https://service-host.example";
 		public static readonly string WEBAPP_BASE_URL = WEB_BASE_URL + "/app";
 
 		// api request url
