@@ -53,6 +53,9 @@ namespace DorvaRa.Tests
             Assert.Equal(new Vector3(1, 2, 3), scene.RemEditorAnchor.localPosition);
             Assert.Equal(new Quaternion(0, 0, 1, 0), scene.RemEditorAnchor.localRotation);
             Assert.Equal(new Vector3(2, 2, 2), scene.RemEditorAnchor.localScale);
+            Material material = scene.MeshFilter.GetComponent<MeshRenderer>().material;
+            Assert.Equal(20f / 4, material.GetFloat("_maxPointSize"));
+            Assert.Equal(1, material.GetFloat("_viewPortScaleWidthOrHeight"));
 
             File.Delete(CaptureAPI.GetDatPath(folder));
             Assert.False(SetUp(folder).Player.IsPlayerSetup());
