@@ -188,12 +188,12 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The host's frame loop: Step advances the clock by one frame at 30 frames a second, moves
-    /// playing VideoPlayers on, then resumes the coroutines whose wait is over.
+    /// The host's frame loop: Step advances the clock by one video frame, moves playing
+    /// VideoPlayers on, then resumes the coroutines whose wait is over.
     /// </summary>
     public static class Frame
     {
-        public const double DeltaTime = 1.0 / 30;
+        public const double DeltaTime = 1.0 / VideoPlayer.FrameRate;
 
         static readonly List<Coroutine> running = new List<Coroutine>();
 
