@@ -40,7 +40,7 @@ namespace DorvaRa.API
         /// </summary>
         private static IEnumerator GetCaptures(string url, Action<CaptureDLAPI> onComplete, bool useCache = true)
         {
-            UnityWebRequest apiReq = UnityWebRequest.Get(url);
+            using UnityWebRequest apiReq = UnityWebRequest.Get(url);
             apiReq.timeout = 5; //wait five seconds, time out
             apiReq.downloadHandler = new DownloadHandlerBuffer();
             yield return apiReq.SendWebRequest();
@@ -60,16 +60,16 @@ namespace DorvaRa.API
             SaveCache(url, resText);
             // Parsing is wrapped so a malformed body reaches the caller as null instead of ending
             // the coroutine with an exception.
+            CaptureDLAPI res;
             try
             {
-                CaptureDLAPI res = JsonUtility.FromJson<CaptureDLAPI>(resText);
-
-                onComplete?.Invoke(res);
+                res = JsonUtility.FromJson<CaptureDLAPI>(resText);
             }
             catch
             {
-                onComplete?.Invoke(null);
+                res = null;
             }
+            onComplete?.Invoke(res);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace DorvaRa.API
         /// </summary>
         public static IEnumerator GetProfile(Action<UserInfo> onComplete, Action<ErrorResponse> onFailure)
         {
-            UnityWebRequest apiReq = UnityWebRequest.Get(Constants.USER_PROFILE_URL);
+            using UnityWebRequest apiReq = UnityWebRequest.Get(Constants.USER_PROFILE_URL);
             string cookieStr = Setting.GetString(Setting.KEY_LOGIN_COOKIE, "");
             // With no stored cookie the request is still sent, just without the header.
             if (!string.IsNullOrEmpty(cookieStr))
@@ -122,7 +122,7 @@ namespace DorvaRa.API
             string reqBody = JsonUtility.ToJson(reqObject);
             byte[] jsonBytes = System.Text.Encoding.UTF8.GetBytes(reqBody);
 
-            UnityWebRequest apiReq = new UnityWebRequest(Constants.USER_SIGNIN_URL, "POST");
+            using UnityWebRequest apiReq = new UnityWebRequest(Constants.USER_SIGNIN_URL, "POST");
             apiReq.timeout = 5; //wait five seconds, time out
             apiReq.uploadHandler = new UploadHandlerRaw(jsonBytes); //body
             apiReq.downloadHandler = new DownloadHandlerBuffer();

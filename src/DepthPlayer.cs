@@ -248,6 +248,7 @@ namespace DorvaRa.API
 
         private void OnDestroy()
         {
+            if (dataIO != null) dataIO.Close();
             // The compute buffer exists only for compressionType 1, so it may be null here.
             if (depthShortArrayBuffer != null)
             {
@@ -382,6 +383,7 @@ namespace DorvaRa.API
             meshColor = Constants.DESELECTED_MESH_COLOR;
             mr.material.SetColor("_Color", meshColor);
 
+            if (dataIO != null) dataIO.Close();
             this.dataIO = new DataIO(metaData.sdkdataPath);
             var mesh = DepthUtils.MakeEmptyMesh(meshSize, meshSize, metaData.orientation);
             meshFilter.mesh = mesh;
@@ -395,6 +397,11 @@ namespace DorvaRa.API
                 replayTex.Create();
                 videoPlayer.targetTexture = replayTex;
             }
+
+            // Releases what an earlier Setup made before replacing it.
+            if (depthShortArrayBuffer != null) depthShortArrayBuffer.Dispose();
+            if (depthTexToRead != null) Destroy(depthTexToRead);
+            if (depthTexResized != null) Destroy(depthTexResized);
 
             int dataSize = (metaData.depthWidth * metaData.depthHeight);
             // Each block in the data file is a fixed dataBlockSize long, and the header part is

@@ -15,10 +15,11 @@ namespace DorvaRa.API
         /// </summary>
         public static IEnumerator DownloadThumbnailCoroutine(string filePath, Action<Texture2D> onComplete)
         {
-            UnityWebRequest apiReq = UnityWebRequestTexture.GetTexture("file://" + filePath);
+            using UnityWebRequest apiReq = UnityWebRequestTexture.GetTexture("file://" + filePath);
             yield return apiReq.SendWebRequest();
             if (apiReq.isNetworkError || apiReq.isHttpError)
             {
+                Debug.LogError(apiReq.error);
                 yield break;
             }
 
@@ -28,7 +29,7 @@ namespace DorvaRa.API
 
         public static IEnumerator GetTexture(string url, Action<Texture2D> onComplete)
         {
-            UnityWebRequest apiReq = UnityWebRequestTexture.GetTexture(url);
+            using UnityWebRequest apiReq = UnityWebRequestTexture.GetTexture(url);
             apiReq.timeout = 5; //wait five seconds, time out
             yield return apiReq.SendWebRequest();
             if (apiReq.isNetworkError || apiReq.isHttpError)

@@ -75,7 +75,7 @@ namespace DorvaRa.API
         {
             string url = Constants.GetDownloadCaptureURL(CaptureId);
 
-            UnityWebRequest apiReq = UnityWebRequest.Get(url);
+            using UnityWebRequest apiReq = UnityWebRequest.Get(url);
             UnityWebRequestAsyncOperation asyncReq = apiReq.SendWebRequest();
 
             string captureId = CaptureId;

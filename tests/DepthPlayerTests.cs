@@ -1,6 +1,7 @@
 using System.IO;
 using System.Reflection;
 using DorvaRa.API;
+using DorvaRa.API.Internal;
 using DorvaRa.Example;
 using UnityEngine;
 using Xunit;
@@ -92,6 +93,21 @@ namespace DorvaRa.Tests
             TestHost.Steps(2);
             Assert.False(scene.Video.isPlaying);
             Assert.Equal(TestHost.Position(3), scene.FollowCamera.localPosition);
+        }
+
+        [Fact]
+        public void RecordingAgainOverDepthDataLeavesNoOldFrames()
+        {
+            var dataIO = new DataIO(CaptureAPI.GetDatPath(TestHost.WriteCapture(CaptureDPInfo.COMPRESSION_TYPE_NONE, 3)));
+            var payload = new byte[Pixels * 4];
+            dataIO.OpenWrite();
+            dataIO.Append(0, Vector3.zero, Quaternion.identity, new Matrix4x4(), ref payload);
+            dataIO.Close();
+
+            dataIO.OpenRead();
+            dataIO.Read(out _, out _, out _, out _, ref payload);
+            Assert.True(dataIO.EOF);
+            dataIO.Close();
         }
 
         [Fact]

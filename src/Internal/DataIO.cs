@@ -41,8 +41,8 @@ namespace DorvaRa.API.Internal
                 Directory.CreateDirectory(dirName);
             }
 
-            // File.OpenWrite does not truncate, so a shorter new file leaves old bytes at the end.
-            stream = File.OpenWrite(fileName);
+            // File.Create truncates, so no bytes of an earlier, longer recording remain.
+            stream = File.Create(fileName);
             writer = new BinaryWriter(stream);
             mode = Mode.WRITING;
         }

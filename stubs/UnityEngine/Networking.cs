@@ -17,7 +17,7 @@ using StbImageSharp;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
@@ -64,6 +64,13 @@ namespace UnityEngine.Networking
         public static void ClearCookieCache()
         {
             cookieCache = new CookieContainer();
+        }
+
+        /// <summary>
+        /// The request holds nothing native and the body is already read, so nothing is released.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         public void SetRequestHeader(string name, string value)
