@@ -228,7 +228,7 @@ namespace DorvaRa.API
         /// </summary>
         public static CaptureDPInfo GetCaptureInfo(string captureDir)
         {
-            string path = Path.Combine(captureDir, "captureinfo.json");
+            string path = Path.Combine(captureDir, Constants.CAPTURE_INFO_FILE_NAME);
             if (!File.Exists(path)) return null;
 
             string text = File.ReadAllText(path);

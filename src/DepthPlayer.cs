@@ -413,13 +413,13 @@ namespace DorvaRa.API
             depthTexResized.Create();
             // Type 0 stores raw float textures; type 1 stores compressed shorts that are decoded
             // on the CPU, then resized on the GPU from a buffer.
-            if (metaData.compressionType == 0)
+            if (metaData.compressionType == CaptureDPInfo.COMPRESSION_TYPE_NONE)
             {
                 kernelIdResize = resizeComputeShader.FindKernel("Bilinear16x16");
                 depthTexToRead = new Texture2D(metaData.depthWidth, metaData.depthHeight, TextureFormat.RFloat, false);
                 resizeComputeShader.SetTexture(kernelIdResize, "src", depthTexToRead);
             }
-            else if (metaData.compressionType == 1)
+            else if (metaData.compressionType == CaptureDPInfo.COMPRESSION_TYPE_RVL)
             {
                 kernelIdResize = resizeComputeShader.FindKernel("Bilinear16x16FromShortArray");
                 depthShortArray = new short[dataSize];
@@ -600,7 +600,7 @@ namespace DorvaRa.API
             long _frameIdx;
             Vector3 pos;
             Quaternion rot;
-            if (metaData.compressionType == 0)
+            if (metaData.compressionType == CaptureDPInfo.COMPRESSION_TYPE_NONE)
             {
                 dataIO.Read(out _frameIdx, out pos, out rot, out ivpToRead, ref depthTexToRead);
             }
