@@ -49,8 +49,7 @@ namespace DorvaRa.API
                 if (useCache)
                 {
                     //load from cache
-                    string str = GetCache(url);
-                    CaptureDLAPI cachedResponseData = JsonUtility.FromJson<CaptureDLAPI>(str);
+                    CaptureDLAPI cachedResponseData = JsonUtility.FromJson<CaptureDLAPI>(GetCache(url));
                     onComplete?.Invoke(cachedResponseData);
                 }
                 yield break;
@@ -79,8 +78,6 @@ namespace DorvaRa.API
         public static void SignOut()
         {
             Setting.DeleteKey(Setting.KEY_LOGIN_COOKIE);
-
-            string cookie = Setting.GetString(Setting.KEY_LOGIN_COOKIE, "");
             UnityWebRequest.ClearCookieCache();
         }
 
@@ -232,8 +229,7 @@ namespace DorvaRa.API
             if (!File.Exists(path)) return null;
 
             string text = File.ReadAllText(path);
-            var info = JsonUtility.FromJson<CaptureDPInfo>(text);
-            return info;
+            return JsonUtility.FromJson<CaptureDPInfo>(text);
         }
     }
 

@@ -362,17 +362,14 @@ namespace DorvaRa.API
             IsLoop = _metaData.isLoop;
             IsAudioMute = _metaData.isAudioMute;
 
-            var savedOffsetPosition = _metaData.offsetPosition;
-            var savedOffsetRotation = _metaData.offsetRotation;
-
             if (remEditorAnchor == null)
             {
                 Debug.LogError("Ixrarel Error : RemEditorAnchor not found");
             }
             else
             {
-                remEditorAnchor.localPosition = savedOffsetPosition;
-                remEditorAnchor.localRotation = savedOffsetRotation;
+                remEditorAnchor.localPosition = _metaData.offsetPosition;
+                remEditorAnchor.localRotation = _metaData.offsetRotation;
                 remEditorAnchor.localScale = _metaData.scale;
             }
 #endregion

@@ -71,14 +71,13 @@ namespace DorvaRa.API
         /// Must run as a coroutine. While the download runs, progress is called once per frame with
         /// the request's progress, then once more with 1 just before onComplete.
         /// </summary>
-        public static IEnumerator DownloadCapture(string folderPath, string CaptureId, Action onComplete, Action onCancel, Action<string> onError, Action<float> progress)
+        public static IEnumerator DownloadCapture(string folderPath, string captureId, Action onComplete, Action onCancel, Action<string> onError, Action<float> progress)
         {
-            string url = Constants.GetDownloadCaptureURL(CaptureId);
+            string url = Constants.GetDownloadCaptureURL(captureId);
 
             using UnityWebRequest apiReq = UnityWebRequest.Get(url);
             UnityWebRequestAsyncOperation asyncReq = apiReq.SendWebRequest();
 
-            string captureId = CaptureId;
             //register progress
             cachedDownloadCaptureInfoDictionary[captureId] = new SDKDownloadInfo()
             {

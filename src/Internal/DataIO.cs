@@ -25,7 +25,7 @@ namespace DorvaRa.API.Internal
         /// <summary>
         /// Each record begins with this byte, so a misplaced seek is found on read.
         /// </summary>
-        private byte DELIMITER = (byte)0xFE;
+        private byte DELIMITER = 0xFE;
 
         public DataIO(string fileName)
         {
@@ -119,11 +119,10 @@ namespace DorvaRa.API.Internal
             CommonAppend(frameNumber, pos, rot, ivp);
 
             // Data
-            var d = depthTex.GetRawTextureData();
-            var ds = d.Length;
+            var rawData = depthTex.GetRawTextureData();
 
-            writer.Write(ds);
-            writer.Write(d);
+            writer.Write(rawData.Length);
+            writer.Write(rawData);
         }
 
         public void Append(long frameNumber, Vector3 pos, Quaternion rot, Matrix4x4 ivp, ref byte[] depthData)

@@ -71,8 +71,7 @@ namespace DorvaRa.API.Internal
 
         public static string SceneDownloadPath(string downloadPath)
         {
-            string path = Path.Combine(Application.streamingAssetsPath, downloadPath);
-            return path;
+            return Path.Combine(Application.streamingAssetsPath, downloadPath);
         }
     }
 }
