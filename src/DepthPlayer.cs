@@ -567,10 +567,10 @@ namespace DorvaRa.API
             videoPlayer.time = toTimeSeconds;
 
             // NOTE: Play temporarily so we can read caputured frame
-            bool isPlaying = false;
+            bool isPlayingTemporarily = false;
             if (!videoPlayer.isPlaying)
             {
-                isPlaying = true;
+                isPlayingTemporarily = true;
                 videoPlayer.Play();
             }
 
@@ -580,7 +580,7 @@ namespace DorvaRa.API
             UpdateVolumetric(videoPlayer, frameIdx);
 
             // NOTE: Back to pausing state
-            if (isPlaying)
+            if (isPlayingTemporarily)
             {
                 // Waits one frame before pausing so the temporary play can take effect.
                 yield return null;

@@ -152,8 +152,8 @@ namespace DorvaRa.API.Internal
         {
             // A wrong first byte means the position is not at a record start, and an exception is
             // thrown.
-            byte delimter = reader.ReadByte();
-            if (delimter != DELIMITER)
+            byte delimiter = reader.ReadByte();
+            if (delimiter != DELIMITER)
             {
                 throw new Exception("InvalidDataException");
             }
